@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using RemoteViewSupport;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,9 +58,9 @@ namespace RemoteViewSupport.Tests
 
             string log = RunAlone(exe, "");
             Assert.Contains("start, server https://file.example/", log);
+            Assert.Contains("startup failed", log);
             Assert.True(File.Exists(Path.Combine(dir, "RemoteView Support", "loader-1.0.4258.31", "WebView2Loader.dll")));
-            Assert.Contains("startup failed", RunAlone(exe, "variable.example"));
-            Assert.Contains("start, server https://variable.example/", File.ReadAllText(Path.Combine(dir, "RemoteView Support", "support.log")));
+            Assert.Contains("start, server https://variable.example/", RunAlone(exe, "variable.example"));
         }
 
         private static string RunAlone(string exe, string server)

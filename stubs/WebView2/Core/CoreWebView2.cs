@@ -163,7 +163,6 @@ namespace Microsoft.Web.WebView2.Core
                     : ex.Status == WebExceptionStatus.Timeout ? CoreWebView2WebErrorStatus.Timeout
                     : CoreWebView2WebErrorStatus.Unknown;
             }
-            catch (Exception) { } // an address that no request can be made for: Unknown
             Loaded(uri, html, ok, status);
         }
 
