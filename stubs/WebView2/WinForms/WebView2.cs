@@ -14,7 +14,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-        private readonly LinkLabel page = new LinkLabel { Dock = DockStyle.Fill, ForeColor = Color.Gainsboro, LinkColor = Color.LightSkyBlue, UseMnemonic = false };
+        private readonly LinkLabel page = new LinkLabel { Dock = DockStyle.Fill, ForeColor = Color.Gainsboro, LinkColor = Color.LightSkyBlue, UseMnemonic = false, Text = " " };
 
         public WebView2()
         {
@@ -60,7 +60,8 @@ namespace Microsoft.Web.WebView2.WinForms
                 // Spaces at the start of a line are dropped, as a browser does.
                 else if (m.Value[0] != '<') text.Append(text.Length == 0 || text[text.Length - 1] == '\n' ? Plain(m.Value).TrimStart() : Plain(m.Value));
             }
-            page.Text = text.ToString();
+            // Never empty: Mono's LinkLabel throws on a mouse move over an empty one.
+            page.Text = text.Append(' ').ToString();
             page.Links.Clear();
             foreach (LinkLabel.Link link in links) page.Links.Add(link);
         }
