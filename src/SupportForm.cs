@@ -138,9 +138,9 @@ namespace RemoteViewSupport
             // Source is logged rather than the requested address, so it shows where the view ended
             // up.
             Config.Log("navigation " + (e.IsSuccess ? "ok" : "FAILED " + e.WebErrorStatus) + " " + web.CoreWebView2.Source);
-            // Every failed navigation, including a failed "Try again", replaces the page with the
-            // offline message.
-            if (e.IsSuccess) return;
+            // A failed navigation, including a failed "Try again", replaces the page with the
+            // offline message; a cancelled one (a link handed to the browser) leaves the page alone.
+            if (e.IsSuccess || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             // Leave a real message behind rather than Edge's generic error page.
             web.CoreWebView2.NavigateToString(
                 "<!doctype html><meta charset=utf-8><body style=\"margin:0;height:100vh;display:grid;place-items:center;background:#12151a;color:#e6eaf0;font:15px/1.5 'Segoe UI',system-ui,sans-serif;text-align:center\">" +

@@ -74,8 +74,11 @@ namespace RemoteViewSupport.Tests
             {
                 string cancelled = "";
                 Core(form).NavigationStarting += (sender, e) => cancelled += e.Cancel ? e.Uri + " " : "";
-                foreach (string uri in new[] { "http://elsewhere.example/", "mailto:a@elsewhere.example", "file:///etc/hosts", "no address", server + "more" })
+                foreach (string uri in new[] { "http://elsewhere.example/", "mailto:a@elsewhere.example", "file:///etc/hosts", "no address" })
                     Core(form).Navigate(uri);
+                // A cancelled address leaves the viewer as it was, not the offline page.
+                Assert.Equal(server, Core(form).Source);
+                Core(form).Navigate(server + "more");
                 Until(() => Core(form).Source == server + "more");
                 Assert.Equal("http://elsewhere.example/ mailto:a@elsewhere.example file:///etc/hosts no address ", cancelled);
                 // Only the web address is handed on, and Mono cannot open it.

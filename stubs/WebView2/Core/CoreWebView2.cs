@@ -65,12 +65,14 @@ namespace Microsoft.Web.WebView2.Core
         public bool Handled { get; set; }
     }
 
+    // The real values: the helper is compiled against the real enum.
     public enum CoreWebView2WebErrorStatus
     {
-        Unknown,
-        Timeout,
-        CannotConnect,
-        HostNameNotResolved
+        Unknown = 0,
+        Timeout = 7,
+        CannotConnect = 12,
+        HostNameNotResolved = 13,
+        OperationCanceled = 14
     }
 
     public class CoreWebView2NavigationCompletedEventArgs
@@ -139,6 +141,8 @@ namespace Microsoft.Web.WebView2.Core
         {
             CoreWebView2NavigationStartingEventArgs e = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, e);
+            // As in Edge, a cancelled navigation completes as failed and leaves the page as it was.
+            if (e.Cancel) NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
             return !e.Cancel;
         }
 
