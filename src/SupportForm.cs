@@ -151,11 +151,11 @@ namespace RemoteViewSupport
 
         // HTML video fullscreen fills the screen rather than taking the window
         // chrome off permanently.
-        private FormWindowState stateBeforeFullScreen;
         /// <summary>
         /// These hold the state captured on entering fullscreen. Leaving fullscreen without
         /// entering first restores their default values.
         /// </summary>
+        private FormWindowState stateBeforeFullScreen;
         private FormBorderStyle borderBeforeFullScreen;
         private void OnFullScreenChanged(object sender, object e)
         {
